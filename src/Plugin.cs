@@ -80,8 +80,8 @@ namespace CultivatedGroundFix
             s_chunks = AccessTools.Field(world, "s_chunks")?.GetValue(null) as IDictionary;
             // The value type of the chunk dictionary is read at runtime, and its Paint field is
             // reached only through reflection.
-            var q = s_chunks?.GetType().GetGenericArguments()[1];
-            s_paintField = q?.GetField("Paint");
+            var chunkType = s_chunks?.GetType().GetGenericArguments()[1];
+            s_paintField = chunkType?.GetField("Paint");
             s_paintIndexer = s_paintField?.FieldType.GetProperty("Item");
 
             bool ok = s_isColumn != null && s_chunkOf != null &&
