@@ -133,7 +133,7 @@ namespace CultivatedGroundFix
 
             // Seven cells from by+3 down to by-3; each cell is looked up in its own chunk, because
             // the range can cross a chunk boundary.
-            for (int y = by + 3; y >= by - 3; y--)
+            for (int y = by + Reach; y >= by - Reach; y--)
             {
                 var p = s_chunkOf(bx, y, bz);
                 if (!s_chunks.Contains(p)) continue;
